@@ -1,0 +1,141 @@
+using Amazon.Athena.Model;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SyncAWS.Model;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace SyncAWS.Core
+{
+    internal partial class SyncAWS
+    {
+        /// <summary>
+        /// Turns each query record, optionally reshaped by JSONata first, into an Element and
+        /// either writes it to rolling CSV files or publishes it to RabbitMQ, depending on
+        /// cm.OPERATION_MODE.
+        /// </summary>
+        private void ProcessAndSendElements(GetQueryResultsResponse awsResponse, SyncConfiguration modelSyncConfig)
+        {
+            cm.logger.Log("DEBUG", "start ProcessAndSendElement", 0);
+            try
+            {
+                int flatFileMaxLines = 0;
+                int count = 0;
+                int aux = 0;
+                dynamic dynobj = null;
+                dynamic dynFixedArray = null;
+                List<string> columnNames = new List<string>();
+
+                string exp = modelSyncConfig.TagValues["JSONata expression 1"];
+                string exp2 = modelSyncConfig.TagValues["JSONata expression 2"];
+                string exp3 = modelSyncConfig.TagValues["JSONata expression 3"];
+                if (!String.IsNullOrEmpty(exp))
+                {
+                    dynobj = TransformJsonWithJsonataNative(awsResponse, exp);
+                }
+                if (!String.IsNullOrEmpty(exp2))
+                {
+                    // Each expression runs on the original awsResponse, not on the previous
+                    // result, so the last non-empty expression decides dynobj.
+                    dynobj = TransformJsonWithJsonataNative(awsResponse, exp2);
+                }
+                if (!String.IsNullOrEmpty(exp3))
+                {
+                    dynobj = TransformJsonWithJsonataNative(awsResponse, exp3);
+                }
+                if (dynobj != null)
+                {
+                    // Only a JArray or a JObject is used. Any other result leaves dynFixedArray
+                    // null and ends in "Not found elements".
+                    if (dynobj.GetType() == typeof(JArray))
+                    {
+                        dynFixedArray= dynobj;    
+                    }
+                    else if (dynobj.GetType() == typeof(JObject))
+                    {
+                        dynFixedArray = new JArray(dynobj);
+                    }
+                }
+                else
+                {
+                    // The raw response is iterated only when all three expressions are empty. If
+                    // an expression was set but returned null, nothing is sent.
+                    if (dynobj == null &&
+                        String.IsNullOrEmpty(exp) &&
+                        String.IsNullOrEmpty(exp2) &&
+                        String.IsNullOrEmpty(exp3))
+                    {
+                        dynFixedArray = awsResponse;
+                    }
+                }
+
+                if (dynFixedArray != null)
+                {
+                    foreach (dynamic doc in dynFixedArray)
+                    {
+                        Element element = MakeElement(doc, modelSyncConfig, columnNames);
+                        // A count of 0 means a new file is due. aux is the file index, so the
+                        // first file is 1.
+                        if (count < 1 && cm.OPERATION_MODE == "CSV")
+                        {
+                            aux++;
+                            string CSVPath = csvm.CSVPath(modelSyncConfig, aux);
+                            csvm.MakeFlatFile(CSVPath);
+                            bool result = csvm.WriteCSVTitles(element, CSVPath, ";");
+                            if (!result)
+                            {
+                                // If the titles cannot be written, the whole loop stops and no
+                                // later elements are processed.
+                                break;
+                            }
+                        }
+                        if (element != null)
+                        {
+                            if (cm.OPERATION_MODE == "CSV")
+                            {
+                                string CSVPath = csvm.CSVPath(modelSyncConfig, aux);
+                                if (csvm.WriteInFlatFile(element, CSVPath, ";"))
+                                {
+                                    // flatFileMaxLines counts elements sent across all files and
+                                    // queue messages. count only counts lines in the current file.
+                                    flatFileMaxLines++;
+                                    count++;
+                                }
+                                // The reset happens after the 2001st successful write, so each
+                                // file holds 2001 data lines before aux moves on.
+                                if (count > 2000)
+                                {
+                                    count = 0;
+                                }
+                            }
+                            else
+                            {
+                                String ElementJSON = JsonConvert.SerializeObject(element);
+                                rbMQ.Publish(ElementJSON, cm.MQ_INTEGRATION_ROUTING_KEY, rbMQ.publishChannelIntegration);
+                                flatFileMaxLines++;
+                                cm.logger.Log("INFO", ("ProcessAndSendElement: " + flatFileMaxLines + ".item send to RabbitMQ : " + ElementJSON), 0);
+                            }
+
+                        }
+                        else
+                        {
+                            cm.logger.Log("ERROR", "ProcessAndSendElement: Invalid element, it was not sent to Queue", 0);
+                        }
+                    }
+                }
+                else
+                {
+                    cm.logger.Log("INFO", ("ProcessAndSendElement: Not found elements"), 0);
+                }
+            }
+            catch (Exception x)
+            {
+                // Any exception ends processing of the remaining elements. It is logged and not
+                // rethrown.
+                cm.logger.Log("ERROR", ("ProcessAndSendElement-Exception creating the element: " + x.Message + " | " + x.StackTrace + " [ " + x.GetType().ToString() + "]"), 0);
+            }
+        }
+        
+    }
+}
