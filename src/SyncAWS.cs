@@ -18,7 +18,6 @@ using RabbitMQ.Client.Impl;
 using static SyncAWS.Model.PortReading;
 using System.Security.Cryptography;
 using System.Text;
-using static SyncAWS.Model.Status;
 using System.Security.Cryptography.X509Certificates;
 using Amazon.Athena;
 using Amazon.Athena.Model;

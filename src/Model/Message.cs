@@ -1,0 +1,11 @@
+namespace SyncAWS.Model
+{
+    public class Message
+    {
+        public enum Mode
+        {
+            GET_PARAMETERS,
+            SET_EXECUTION_TIME
+        }
+    }
+}
