@@ -70,7 +70,7 @@ namespace SyncAWS.Core
                         if (!line.Equals(""))
                             line += listSeparator;
 
-                        dynamic obj = JsonConvert.DeserializeObject(resource);
+                        dynamic obj = JsonConvert.DeserializeObject(resource.ToString());
                         line += obj.SelectToken("$" + partpath);
                     }
                         
@@ -109,7 +109,7 @@ namespace SyncAWS.Core
                 } else
                 {                   
                     nextPath = path.Substring(4);                    
-                    r = JsonConvert.DeserializeObject(resource).Count;
+                    r = JsonConvert.DeserializeObject(resource.ToString()).Count;
 
                 } 
 
