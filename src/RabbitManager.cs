@@ -51,6 +51,9 @@ namespace SyncAWS.Core
             RabbitConfigChannel(publishChannelLogPuller, this.cm.MQ_EXCHANGE_NAME,
                 this.cm.MQ_LOGPULLER_QUEUE_NAME, this.cm.MQ_LOGPULLER_ROUTING_KEY);
 
+            RabbitConfigChannel(publishChannelTama, this.cm.MQ_EXCHANGE_NAME,
+                this.cm.MQ_TRACEABILITY_QUEUE_NAME, this.cm.MQ_TRACEABILITY_ROUTING_KEY);
+
             // The consumer is attached to the sync-proxy publish channel, not to
             // readChannelSyncAWS.
             consumerSyncAWS = new EventingBasicConsumer(publishChannelSyncProxy);
