@@ -3,7 +3,6 @@
 // expression and the input on its standard input and prints the result as JSON text.
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Text;
 using Newtonsoft.Json;
 
