@@ -190,8 +190,17 @@ namespace SyncAWS.Core
                         QueryExecutionId = queryExecutionId
                     };
 
-                    // Only the first page of results is fetched; no NextToken is followed.
-                    return athenaClient.GetQueryResults(resultsRequest);
+                    // Athena returns the rows a page at a time; the rows of each following page
+                    // are added to the first page's.
+                    var results = athenaClient.GetQueryResults(resultsRequest);
+                    var page = results;
+                    while (page.NextToken != null)
+                    {
+                        resultsRequest.NextToken = page.NextToken;
+                        page = athenaClient.GetQueryResults(resultsRequest);
+                        results.ResultSet.Rows.AddRange(page.ResultSet.Rows);
+                    }
+                    return results;
                 }
                 else
                 {

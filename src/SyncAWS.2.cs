@@ -5,6 +5,7 @@ using SyncAWS.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SyncAWS.Core
 {
@@ -59,14 +60,15 @@ namespace SyncAWS.Core
                 }
                 else
                 {
-                    // The raw response is iterated only when all three expressions are empty. If
-                    // an expression was set but returned null, nothing is sent.
+                    // The raw rows, after the first one that holds the column names, are iterated
+                    // only when all three expressions are empty. If an expression was set but
+                    // returned null, nothing is sent.
                     if (dynobj == null &&
                         String.IsNullOrEmpty(exp) &&
                         String.IsNullOrEmpty(exp2) &&
                         String.IsNullOrEmpty(exp3))
                     {
-                        dynFixedArray = awsResponse;
+                        dynFixedArray = new JArray(JArray.FromObject(awsResponse.ResultSet.Rows).Skip(1));
                     }
                 }
 

@@ -34,6 +34,16 @@ namespace SyncAWS.Tests
                 Assert.Equal(101, (int)lastRead["ObjectID"]);
                 Assert.Equal("Last read at", (string)lastRead["TagName"]);
                 Assert.Equal(DateTime.Now.ToString("dd/MM/yyyy HH:00:00"), (string)lastRead["TagValue"]);
+
+                // With no expressions, the raw rows after the header row, from every page of results.
+                JObject raw = Sync.Configuration(105, "SELECT 'srv' || n AS name FROM generate_series(1, 1001) n");
+                raw["TagValues"]["JSONata expression 1"] = "";
+                Sync.Connect(raw, "AttributeConnections", "name", "Name", "JSON Path=Data[0].VarCharValue", "Element attribute=Name");
+                Broker.Send(raw);
+                for (int n = 1; n <= 1001; n++)
+                    Assert.Equal("srv" + n, (string)Broker.Next(Broker.Integration)["Name"]);
+                Assert.Equal(105, (int)Broker.Next(Broker.SyncProxy)["ObjectID"]);
+                Assert.Null(Broker.Next(Broker.Integration, 0));
             }
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for AWSSDK.Athena's client (not served here). It hands each query, as given, to
 // PostgreSQL through Npgsql, in the database that the query's context names, on the server that
 // the environment variable ATHENA_PG_CONNECTION names (the local server when unset). A query runs
-// to its end when it starts; its rows, or PostgreSQL's error, wait under its execution id.
+// to its end when it starts; its rows, or PostgreSQL's error, wait under its execution id, and are
+// read back a page of at most 1000 rows at a time.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,7 +82,15 @@ namespace Amazon.Athena
         {
             if (!results.TryGetValue(request.QueryExecutionId ?? "", out ResultSet resultSet))
                 throw new ArgumentException("No results for query execution id: " + request.QueryExecutionId);
-            return new GetQueryResultsResponse { ResultSet = resultSet, HttpStatusCode = System.Net.HttpStatusCode.OK };
+            // As on Athena, a page holds at most 1000 rows; NextToken names where the next page starts.
+            int start = int.Parse(request.NextToken ?? "0");
+            int count = Math.Min(1000, resultSet.Rows.Count - start);
+            return new GetQueryResultsResponse
+            {
+                ResultSet = new ResultSet { Rows = resultSet.Rows.GetRange(start, count) },
+                NextToken = start + count < resultSet.Rows.Count ? (start + count).ToString() : null,
+                HttpStatusCode = System.Net.HttpStatusCode.OK
+            };
         }
     }
 }

@@ -51,6 +51,7 @@ namespace Amazon.Athena.Model
     public class GetQueryResultsRequest
     {
         public string QueryExecutionId { get; set; }
+        public string NextToken { get; set; }
     }
 
     public class Datum
@@ -71,5 +72,6 @@ namespace Amazon.Athena.Model
     public class GetQueryResultsResponse : AmazonWebServiceResponse
     {
         public ResultSet ResultSet { get; set; }
+        public string NextToken { get; set; }
     }
 }
