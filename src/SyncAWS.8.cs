@@ -308,8 +308,8 @@ namespace SyncAWS.Core
             string synctimeValue = elementConfig.TagValues["Synchronize every"];
             string synctimeUnitValue = elementConfig.TagValues["Synchronize units"];
             DateTime currentTime = DateTime.Now;
-            // Minutes and seconds are cut so the comparison with the next due time works at hour
-            // granularity; a due time of 11:20 is not reached until the 12:00 bucket.
+            // Minutes and seconds are cut here and from the last read time below, so the
+            // comparison with the next due time works at hour granularity.
             currentTime = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, currentTime.Hour, 0, 0);
             DateTime readingDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
             // we extract the hours and minutes of the string "11:00" and "12:30"
@@ -323,6 +323,7 @@ namespace SyncAWS.Core
             {
                 // Must match cm.DEFAULT_TIMESTAMP_FORMAT exactly, otherwise ParseExact throws.
                 lastReadingTime = DateTime.ParseExact(lastreadValue, cm.DEFAULT_TIMESTAMP_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
+                lastReadingTime = new DateTime(lastReadingTime.Year, lastReadingTime.Month, lastReadingTime.Day, lastReadingTime.Hour, 0, 0);
 
                 if (synctimeUnitValue == "Hours")
                 {

@@ -101,7 +101,7 @@ namespace SyncAWS.Tests
         {
             Sync.Table("rules_servers", new[] { "name" }, new[] { "web01" });
             var configs = new Dictionary<int, JObject>();
-            for (int id = 201; id <= 207; id++)
+            for (int id = 201; id <= 208; id++)
             {
                 configs[id] = Sync.Configuration(id, "SELECT * FROM rules_servers");
                 Sync.Connect(configs[id], "AttributeConnections", "name", "Name", "JSON Path=name", "Element attribute=Name|Prefix=c" + id + "-");
@@ -115,15 +115,19 @@ namespace SyncAWS.Tests
             configs[206]["TagValues"]["Last read at"] = DateTime.Now.ToString("dd/MM/yyyy HH:00:00");
             // Read an hour ago, every hour: due again.
             configs[207]["TagValues"]["Last read at"] = DateTime.Now.AddHours(-1).ToString("dd/MM/yyyy HH:00:00");
+            // Read yesterday five minutes into this hour, every day: due again in this hour.
+            configs[208]["TagValues"]["Last read at"] = DateTime.Now.AddDays(-1).ToString("dd/MM/yyyy HH:05:00");
+            configs[208]["TagValues"]["Synchronize units"] = "Days";
             using (new RunningService())
             {
                 foreach (JObject config in configs.Values)
                     Broker.Send(config);
                 var lastReads = new List<int>();
-                while (!lastReads.Contains(207))
+                while (!lastReads.Contains(208))
                     lastReads.Add((int)Broker.Next(Broker.SyncProxy)["ObjectID"]);
                 Assert.Empty(lastReads.Intersect(new[] { 201, 203, 204, 205, 206 }));
                 Assert.Equal("c207-web01", (string)Broker.Next(Broker.Integration, 0)["Name"]);
+                Assert.Equal("c208-web01", (string)Broker.Next(Broker.Integration, 0)["Name"]);
                 Assert.Null(Broker.Next(Broker.Integration, 0));
                 Assert.True(Sync.Logged("relation \"missing_rules_table\" does not exist"));
                 Assert.True(Sync.Logged("TransformJsonWithJsonataNative-Exception: System.InvalidOperationException: Expected \"]\" before end of expression"));
