@@ -51,18 +51,19 @@ namespace SyncAWS.Core
 
                         // The inner list is counted on the path up to "[m]" with index i already
                         // filled in, e.g. "[2].tags[m]" is counted on "[2].tags".
-                        int k = NumberOfElementsInNestedList(resource, partpath.Substring(0, mPosition), positionInTable, nPosition);
+                        int k = NumberOfElementsInNestedList(resource, partpath.Substring(0, mPosition), positionInTable, mPosition);
 
                         for (int t = 0; t < k; t++)
                         {
-                            partpath.Replace("[m]", "[" + t.ToString() + "]");
+                            string itemPath = partpath.Replace("[m]", "[" + t.ToString() + "]");
 
                             // The separator goes only between values, so "a", "b" with ";" gives
                             // "a;b" and never a leading ";".
                             if (!line.Equals(""))
                                 line += listSeparator;
 
-                            line += resource.Data[positionInTable].VarCharValue;
+                            dynamic obj = JsonConvert.DeserializeObject(resource.ToString());
+                            line += obj.SelectToken("$" + itemPath);
                         }
                     } 
                     else

@@ -157,9 +157,7 @@ namespace SyncAWS.Core
                             cm.logger.Log("DEBUG", "CreateTags:Inside  dateFormatInTagged: " + dateFormatTagged, 0);
                             try
                             {
-                                // Culture-dependent parse; the source date format is not used for
-                                // parsing, only to choose this branch.
-                                DateTime dateTag = DateTime.Parse(value);
+                                DateTime dateTag = DateTime.ParseExact(value, dateFormatTagged, CultureInfo.InvariantCulture);
                                 if (saveInNotes == "True")
                                 {
                                     tagValue.Notes = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;
@@ -184,10 +182,12 @@ namespace SyncAWS.Core
                             cm.logger.Log("DEBUG", "CreateTags:Inside  dataTypeTagged : Date o dataTypeTagged : Datetime o dataTypeTagged :Unix timestamp", 0);
                             try
                             {
-                                // value is already known non-empty here.
+                                // value is already known non-empty here. A Unix timestamp is read as
+                                // seconds since 1970 UTC, given in local time like the other dates.
                                 if (value != null)
                                 {
-                                    DateTime dateTag = DateTime.Parse(value);
+                                    DateTime dateTag = dataTypeTagged == "Unix timestamp" ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(value)).LocalDateTime
+                                        : dateFormatTagged == "" ? DateTime.Parse(value) : DateTime.ParseExact(value, dateFormatTagged, CultureInfo.InvariantCulture);
                                     if (saveInNotes == "True")
                                     {
                                         tagValue.Notes = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;

@@ -141,20 +141,24 @@ namespace SyncAWS.Tests
         [Fact]
         public void ElementRulesShapeAttributesAndTagValues()
         {
-            Sync.Table("element_servers", new[] { "name", "alias", "env", "cost", "created", "list" },
-                new[] { "web01", "w1", "prod", "$12.5", "2026-01-02 10:00", "[\"a\",\"b\"]" });
+            Sync.Table("element_servers", new[] { "name", "alias", "env", "cost", "created", "list", "opened", "stamp", "nested" },
+                new[] { "web01", "w1", "prod", "$12.5", "2026-01-02 10:00", "[\"a\",\"b\"]", "02/01/2026 10:00", "1767355200", "[{\"t\":[\"a\",\"b\"]},{\"t\":[\"c\"]}]" });
             JObject config = Sync.Configuration(104, "SELECT * FROM element_servers");
             config["TagValues"]["JSONata expression 1"] = "ResultSet.Rows[[1..1000]].{\"name\": Data[0].VarCharValue, \"alias\": Data[1].VarCharValue, " +
-                "\"env\": Data[2].VarCharValue, \"cost\": Data[3].VarCharValue, \"created\": Data[4].VarCharValue, \"list\": $eval(Data[5].VarCharValue)}";
+                "\"env\": Data[2].VarCharValue, \"cost\": Data[3].VarCharValue, \"created\": Data[4].VarCharValue, \"list\": $eval(Data[5].VarCharValue), " +
+                "\"opened\": Data[6].VarCharValue, \"stamp\": Data[7].VarCharValue, \"nested\": $eval(Data[8].VarCharValue)}";
             Sync.Connect(config, "AttributeConnections", "name", "Name", "JSON Path=name", "Element attribute=Name|Prefix=srv-|Suffix=-x|Is primary key=True");
             Sync.Connect(config, "AttributeConnections", "alias", "Alias", "JSON Path=alias", "Element attribute=Alias|Compare primary key with=LIKE");
             Sync.Connect(config, "TagValueConnections", "cost", "Cost", "JSON Path=cost|Data type=String|Decimal separator=.|Date format=n/a|Currency symbol=$",
                 "Decimal separator=,|Store in notes=True|Is primary key=True|Compare primary key with=LIKE");
             Sync.Connect(config, "TagValueConnections", "env", "Environment", "JSON Path=env", "");
-            Sync.Connect(config, "TagValueConnections", "created", "Created", "JSON Path=created|Data type=String|Date format=yyyy-MM-dd HH:mm",
+            Sync.Connect(config, "TagValueConnections", "opened", "Created", "JSON Path=opened|Data type=String|Date format=dd/MM/yyyy HH:mm",
                 "Date format=yyyy-MM-dd|Is primary key=True|Compare primary key with=BETWEEN");
             Sync.Connect(config, "TagValueConnections", "created", "Day", "JSON Path=created|Data type=Date", "Date format=dd.MM.yyyy");
+            Sync.Connect(config, "TagValueConnections", "opened", "Opened", "JSON Path=opened|Data type=Datetime|Date format=dd/MM/yyyy HH:mm", "Date format=yyyy-MM-dd");
+            Sync.Connect(config, "TagValueConnections", "stamp", "Stamp", "JSON Path=stamp|Data type=Unix timestamp", "Date format=yyyy-MM-dd");
             Sync.Connect(config, "TagValueConnections", "list", "Items", "JSON Path=.list[n]|List separator=,", "");
+            Sync.Connect(config, "TagValueConnections", "nested", "Nested", "JSON Path=.nested[n].t[m]|List separator=,", "");
             using (new RunningService())
             {
                 Broker.Send(config);
@@ -168,13 +172,16 @@ namespace SyncAWS.Tests
                 Assert.Equal(new[] { "Cost", "Created" }, element["TagValuesKey"].ToObject<string[]>());
                 Assert.Equal(new[] { "LIKE", "=" }, element["TagValuesKeyOperator"].ToObject<string[]>());
                 var tags = element["TagValues"].ToDictionary(t => (string)t["Tag"]);
-                Assert.Equal(new[] { "Cost", "Environment", "Created", "Day", "Items", "Last sync" }, tags.Keys);
+                Assert.Equal(new[] { "Cost", "Environment", "Created", "Day", "Opened", "Stamp", "Items", "Nested", "Last sync" }, tags.Keys);
                 Assert.Equal("12,5", (string)tags["Cost"]["Notes"]);
                 Assert.Null((string)tags["Cost"]["Value"]);
                 Assert.Equal("prod", (string)tags["Environment"]["Value"]);
                 Assert.Equal("2026-01-02", (string)tags["Created"]["Value"]);
                 Assert.Equal("02.01.2026", (string)tags["Day"]["Value"]);
+                Assert.Equal("2026-01-02", (string)tags["Opened"]["Value"]);
+                Assert.Equal("2026-01-02", (string)tags["Stamp"]["Value"]);
                 Assert.Equal("a,b", (string)tags["Items"]["Value"]);
+                Assert.Equal("a,b,c", (string)tags["Nested"]["Value"]);
             }
         }
     }
