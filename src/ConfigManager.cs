@@ -68,8 +68,8 @@ namespace SyncAWS.Core
             // This call is not wrapped in a try. A missing or malformed connections file throws
             // out of the constructor.
             this.GetAWSConnectionElements(ConnAWSFile);
-            // The logger is created only after both files are read, so any error from OpenFile
-            // goes to DefaultLog instead.
+            // The logger is created only after both files are read, so an error from OpenFile
+            // goes to DefaultLog instead, and then ends the constructor.
             this.logger = new Logger(INSTALLATION_PATH + "\\logs\\", DELETE_OLDER_THAN_DAYS, this.VERSION, this.LOGGER_LEVEL);
             this.logger.Log("INFO", "ConfigManager initialized successfully", 0);
         }
@@ -80,16 +80,18 @@ namespace SyncAWS.Core
             try
             {
                 string line;
-                StreamReader sr = new StreamReader(file);
-                line = sr.ReadLine();
-                while (line != null)
+                using (StreamReader sr = new StreamReader(file))
                 {
-                    // Trimming first lets an indented "#" line count as a comment in ProcessLine.
-                    line = line.Trim();
-                    this.ProcessLine(line);
                     line = sr.ReadLine();
+                    while (line != null)
+                    {
+                        // Trimming first lets an indented "#" line count as a comment in ProcessLine.
+                        line = line.Trim();
+                        this.ProcessLine(line);
+                        line = sr.ReadLine();
+                    }
+                    sr.Close();
                 }
-                sr.Close();
             }
             catch (Exception e)
             {
@@ -102,13 +104,15 @@ namespace SyncAWS.Core
                 {
                     this.DefaultLog(message);
                 }
+                // The service does not start without its settings.
+                throw;
             }
         }
 
         private void ProcessLine(string line)
         {
             // Blank lines and lines starting with "#" are skipped. Every other line must contain
-            // '=', otherwise items[1] throws and OpenFile stops.
+            // '=', otherwise items[1] throws and OpenFile fails.
             if (!line.Equals("") && !line.StartsWith("#"))
             {
                 // The split is limited to 2 parts, so a value may itself contain '='. For example,
@@ -298,8 +302,8 @@ namespace SyncAWS.Core
             // Automatically read current config
             foreach (string line in lines)
             {
-                // Unlike OpenFile, lines here are not trimmed before the comment check.
-                if (!line.Equals("") && !line.StartsWith("#"))
+                // As in OpenFile, lines are trimmed before the comment check.
+                if (!line.Trim().Equals("") && !line.Trim().StartsWith("#"))
                 {
                     string key = null;
                     string value = null;
@@ -311,8 +315,8 @@ namespace SyncAWS.Core
                     key = key.Trim();
                     value = value.Trim();
 
-                    // Add throws on a duplicate key, so the old file must not repeat a key.
-                    keyValues.Add(key, value);
+                    // A repeated key keeps its last value, as in OpenFile.
+                    keyValues[key] = value;
                 }
             }
 

@@ -19,7 +19,7 @@ namespace SyncAWS.Tests
         public void CopyDataCarriesOldValuesIntoTheNewLayout()
         {
             string folder = Folder();
-            File.WriteAllLines(folder + "old.config", new[] { "# old", "LOGGER_LEVEL = DEBUG", "MQ_PASSWORD=se=cret", "GONE = 1" });
+            File.WriteAllLines(folder + "old.config", new[] { "# old", "  # indented", "LOGGER_LEVEL = DEBUG", "MQ_PASSWORD=se=cret", "GONE = 1" });
             File.WriteAllLines(folder + "new.config", new[] { "# new layout", "", "  MQ_PASSWORD = guest", "LOGGER_LEVEL=INFO", "NEW_KEY = 5" });
             ConfigManager.CopyData(folder + "old.config", folder + "new.config");
             Assert.Equal(new[] { "# new layout", "", "MQ_PASSWORD = se=cret", "LOGGER_LEVEL = DEBUG", "NEW_KEY = 5" },
@@ -27,15 +27,20 @@ namespace SyncAWS.Tests
         }
 
         [Fact]
-        public void SettingsSkipCommentsAndKeepEqualsInValues()
+        public void SettingsSkipCommentsKeepEqualsInValuesAndFailOnALineWithoutOne()
         {
             string file = Folder() + "syncawscloud.config";
             File.WriteAllLines(file, new[] { "  # MQ_USERNAME = commented", "", "MQ_PASSWORD = pa=ss ", "MQ_PORT=5673", "UNKNOWN = 1" });
             var cm = new ConfigManager();
-            typeof(ConfigManager).GetMethod("OpenFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cm, new object[] { file });
+            MethodInfo openFile = typeof(ConfigManager).GetMethod("OpenFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            openFile.Invoke(cm, new object[] { file });
             Assert.Equal("guest", cm.MQ_USERNAME);
             Assert.Equal("pa=ss", cm.MQ_PASSWORD);
             Assert.Equal("5673", cm.MQ_PORT);
+
+            File.WriteAllLines(file, new[] { "MQ_PORT 5674" });
+            var failure = Assert.Throws<TargetInvocationException>(() => openFile.Invoke(cm, new object[] { file }));
+            Assert.IsType<IndexOutOfRangeException>(failure.InnerException);
         }
 
         [Fact]
