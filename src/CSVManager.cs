@@ -100,11 +100,11 @@ namespace SyncAWS.Core
                         break;
                     }
                 }
-
+                // A key with no tag value keeps its column, empty, so later values stay under their titles.
+                if (!element.TagValues.Exists(tv => tv.Tag == key)) { line += separator; totalTagValuesKeyContainedLoop++; }
             }
-            // The trailing separator is removed only when every key matched. Otherwise the line
-            // keeps it. This assumes a one-character separator. For example, "N;T;S;a;b;" becomes
-            // "N;T;S;a;b".
+            // Every key has its column, so the trailing separator is removed. This assumes a
+            // one-character separator. For example, "N;T;S;a;b;" becomes "N;T;S;a;b".
             line = (totalTagValuesKeyContained == totalTagValuesKeyContainedLoop ? line.Substring(0, line.Length - 1) : line);
 
             return line;
@@ -136,6 +136,7 @@ namespace SyncAWS.Core
                             break;
                         }
                     }
+                    if (!element.TagValues.Exists(tv => tv.Tag == key)) { line += this.ValidateCSVValue(key) + separator; totalTagValuesKeyContainedLoop++; }
                 }
                 line = (totalTagValuesKeyContained == totalTagValuesKeyContainedLoop ? line.Substring(0, line.Length - 1) : line);
                 return this.WriteLineCSV(filePath, line);
@@ -154,9 +155,9 @@ namespace SyncAWS.Core
          * */
         public string ValidateCSVValue(string csvValue)
         {
-            // Values containing ';' or a tab are wrapped in single quotes. For example, "a;b"
-            // becomes "'a;b'". Other characters pass through unchanged.
-            if (csvValue.Contains(";") || csvValue.Contains("\t")) { csvValue = "'" + csvValue + "'"; }
+            // Values containing ';', a tab or a line break are wrapped in single quotes. For
+            // example, "a;b" becomes "'a;b'". Other characters pass through unchanged.
+            if (csvValue.Contains(";") || csvValue.Contains("\t") || csvValue.Contains("\n") || csvValue.Contains("\r")) { csvValue = "'" + csvValue + "'"; }
 
             return csvValue;
         }

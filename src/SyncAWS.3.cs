@@ -57,14 +57,15 @@ namespace SyncAWS.Core
                             }else
                             {
                                 cm.logger.Log("ERROR", "ProcessAndSendRelations: The attribute 'Key name as json string' is empty, please check and fill the attribute in the AWS json array to sync", (int)logEntry.source.lineNumberVisible);
+                                modelSyncOutputJObject=null;
                             }
                         }else
                         {
                             modelSyncOutputJson=JsonConvert.SerializeObject(modelSyncOutputJObject);
                         }
                         
-                        // An empty key name leaves this string empty, so the postfilter is skipped
-                        // and the prefilter output still gets published below.
+                        // An empty key name leaves this string empty and the output null, so
+                        // nothing is transformed or published.
                         if(!String.IsNullOrEmpty(modelSyncOutputJson))//set the new modelSyncOutputJson with the data after apply the detail transformation
                         {
                             if(!String.IsNullOrEmpty(jsonataStringPostFilter))

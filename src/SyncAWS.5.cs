@@ -134,7 +134,7 @@ namespace SyncAWS.Core
                         }
                     }
                 }
-                catch (System.Text.Json.JsonException)
+                catch (Newtonsoft.Json.JsonException)
                 {
                     cm.logger.Log(EventType.ERROR, "ValueOfJSONString: The JSON Path attribute is empty for AWS element with stereotype: " + stereotype + ", please check and fill all the JSON Path attribute to sync the element");
                 }
