@@ -47,7 +47,7 @@ namespace SyncAWS.Core
                     var accessKey = conn.Value["accessKey"];
                     var secretKey = conn.Value["secretKey"];
                     var region = conn.Value["region"];
-                    var syncType = conn.Value["roleArn"];
+                    var roleArn = conn.Value["roleArn"];
                     var externalId = conn.Value["externalId"];
 
 
@@ -60,7 +60,7 @@ namespace SyncAWS.Core
                     // here stop working an hour after this method runs.
                     var assumeRoleRequest = new AssumeRoleRequest
                     {
-                        RoleArn = syncType,
+                        RoleArn = roleArn,
                         RoleSessionName = "sts",
                         DurationSeconds = 3600,
                         ExternalId = externalId

@@ -22,10 +22,10 @@ namespace SyncAWS.Core
         /// carrying the module name, id and the zip as uppercase hex without separators, so the
         /// payload is twice the zip size.
         /// </summary>
-        public void LogPullerModuleMain(SyncParameters modelElement)
+        public void LogPullerModuleMain(SyncParameters modelSyncParam)
         {
-            string ModuleName = modelElement.ProductName;
-            int ModuleID = modelElement.ObjectID;
+            string ModuleName = modelSyncParam.ProductName;
+            int ModuleID = modelSyncParam.ObjectID;
             string NameZip = ModuleName + "Logs.zip";
 
             string startPath = this.cm.INSTALLATION_PATH + "\\logs";
@@ -38,7 +38,7 @@ namespace SyncAWS.Core
             var jsonObject = new LogPullerModel() { ElementObjID = ModuleID, ModuleName = ModuleName, BinContent = binContent };
             string jsonString = JsonConvert.SerializeObject(jsonObject);
             rbMq.Publish(jsonString, this.cm.MQ_LOGPULLER_ROUTING_KEY, rbMq.publishChannelLogPuller);
-            this.cm.logger.Log("INFO", "SendToRabbitSyncParameter - syncParameter with stereotype: " + modelElement.Stereotype + " was sent to Rabbit");
+            this.cm.logger.Log("INFO", "SendToRabbitSyncParameter - syncParameter with stereotype: " + modelSyncParam.Stereotype + " was sent to Rabbit");
         }
 
         private byte[] ZipPreparationDB(string startPath, string zipPath)

@@ -21,9 +21,9 @@ namespace SyncAWS.Core
             cm.logger.Log("DEBUG", "start ProcessAndSendElement", 0);
             try
             {
-                int flatFileMaxLines = 0;
-                int count = 0;
-                int aux = 0;
+                int elementsSent = 0;
+                int linesInFile = 0;
+                int fileNumber = 0;
                 dynamic dynobj = null;
                 dynamic dynFixedArray = null;
                 List<string> columnNames = new List<string>();
@@ -77,12 +77,11 @@ namespace SyncAWS.Core
                     foreach (dynamic doc in dynFixedArray)
                     {
                         Element element = MakeElement(doc, modelSyncConfig, columnNames);
-                        // A count of 0 means a new file is due. aux is the file index, so the
-                        // first file is 1.
-                        if (count < 1 && cm.OPERATION_MODE == "CSV")
+                        // An empty current file means a new one is due; the first file is number 1.
+                        if (linesInFile < 1 && cm.OPERATION_MODE == "CSV")
                         {
-                            aux++;
-                            string CSVPath = csvm.CSVPath(modelSyncConfig, aux);
+                            fileNumber++;
+                            string CSVPath = csvm.CSVPath(modelSyncConfig, fileNumber);
                             csvm.MakeFlatFile(CSVPath);
                             bool result = csvm.WriteCSVTitles(element, CSVPath, ";");
                             if (!result)
@@ -96,27 +95,26 @@ namespace SyncAWS.Core
                         {
                             if (cm.OPERATION_MODE == "CSV")
                             {
-                                string CSVPath = csvm.CSVPath(modelSyncConfig, aux);
+                                string CSVPath = csvm.CSVPath(modelSyncConfig, fileNumber);
                                 if (csvm.WriteInFlatFile(element, CSVPath, ";"))
                                 {
-                                    // flatFileMaxLines counts elements sent across all files and
-                                    // queue messages. count only counts lines in the current file.
-                                    flatFileMaxLines++;
-                                    count++;
+                                    // elementsSent counts across all files and queue messages.
+                                    elementsSent++;
+                                    linesInFile++;
                                 }
                                 // The reset happens after the 2001st successful write, so each
-                                // file holds 2001 data lines before aux moves on.
-                                if (count > 2000)
+                                // file holds 2001 data lines before fileNumber moves on.
+                                if (linesInFile > 2000)
                                 {
-                                    count = 0;
+                                    linesInFile = 0;
                                 }
                             }
                             else
                             {
                                 String ElementJSON = JsonConvert.SerializeObject(element);
                                 rbMQ.Publish(ElementJSON, cm.MQ_INTEGRATION_ROUTING_KEY, rbMQ.publishChannelIntegration);
-                                flatFileMaxLines++;
-                                cm.logger.Log("INFO", ("ProcessAndSendElement: " + flatFileMaxLines + ".item send to RabbitMQ : " + ElementJSON), 0);
+                                elementsSent++;
+                                cm.logger.Log("INFO", ("ProcessAndSendElement: " + elementsSent + ".item send to RabbitMQ : " + ElementJSON), 0);
                             }
 
                         }

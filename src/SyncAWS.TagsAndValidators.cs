@@ -52,15 +52,15 @@ namespace SyncAWS.Core
 
                     string tagNameTagged = tagValueConnectionsConfig[j].Source.TagValues["Tag name"];
 
-                    string tagNameValueMETHOD = tagValueConnectionsConfig[j].Target.Name;
+                    string tagNameTarget = tagValueConnectionsConfig[j].Target.Name;
 
                     string prefix = tagValueConnectionsConfig[j].Target.TagValues["Prefix"];
 
                     string suffix = tagValueConnectionsConfig[j].Target.TagValues["Suffix"];
 
-                    string dateFormatValueMETHOD = tagValueConnectionsConfig[j].Target.TagValues["Date format"];
+                    string dateFormatTarget = tagValueConnectionsConfig[j].Target.TagValues["Date format"];
 
-                    string decimalSeparValueMETHOD = tagValueConnectionsConfig[j].Target.TagValues["Decimal separator"];
+                    string decimalSeparTarget = tagValueConnectionsConfig[j].Target.TagValues["Decimal separator"];
 
                     string defHierarchyValue = tagValueConnectionsConfig[j].Target.TagValues["Defines hierarchical folder at level"];
 
@@ -80,11 +80,11 @@ namespace SyncAWS.Core
                     attributeNameConfig = string.IsNullOrEmpty(attributeNameConfig) ? "" : attributeNameConfig;
                     jsonPathTagged = string.IsNullOrEmpty(jsonPathTagged) ? "" : jsonPathTagged;
                     tagNameTagged = string.IsNullOrEmpty(tagNameTagged) ? "" : tagNameTagged;
-                    tagNameValueMETHOD = string.IsNullOrEmpty(tagNameValueMETHOD) ? "" : tagNameValueMETHOD;
+                    tagNameTarget = string.IsNullOrEmpty(tagNameTarget) ? "" : tagNameTarget;
                     prefix = string.IsNullOrEmpty(prefix) ? "" : prefix;
                     suffix = string.IsNullOrEmpty(suffix) ? "" : suffix;
-                    dateFormatValueMETHOD = string.IsNullOrEmpty(dateFormatValueMETHOD) ? "" : dateFormatValueMETHOD;
-                    decimalSeparValueMETHOD = string.IsNullOrEmpty(decimalSeparValueMETHOD) ? "" : decimalSeparValueMETHOD;
+                    dateFormatTarget = string.IsNullOrEmpty(dateFormatTarget) ? "" : dateFormatTarget;
+                    decimalSeparTarget = string.IsNullOrEmpty(decimalSeparTarget) ? "" : decimalSeparTarget;
                     defHierarchyValue = string.IsNullOrEmpty(defHierarchyValue) ? "0" : defHierarchyValue;
                     compareValue = string.IsNullOrEmpty(compareValue) ? "=" : compareValue;
                     isPrimaryKey = string.IsNullOrEmpty(isPrimaryKey) ? "False" : isPrimaryKey;
@@ -95,11 +95,11 @@ namespace SyncAWS.Core
                     // skipped.
                     if (!string.IsNullOrEmpty(jsonPathTagged) && jsonPathTagged == "tags" && !string.IsNullOrEmpty(tagNameTagged) && tagsList != null)
                     {
-                        JToken resultTask;
+                        JToken tagToken;
 
-                        if (tagsList.TryGetValue(tagNameTagged, out resultTask))
+                        if (tagsList.TryGetValue(tagNameTagged, out tagToken))
                         {
-                            value = resultTask.ToString();
+                            value = tagToken.ToString();
                         }
                         else
                         {
@@ -132,15 +132,15 @@ namespace SyncAWS.Core
                             {
                                 if (saveInNotes == "True")
                                 {
-                                    tagValue.Notes = prefix + value.Replace(decimalSeparInTagged, decimalSeparValueMETHOD) + suffix;
+                                    tagValue.Notes = prefix + value.Replace(decimalSeparInTagged, decimalSeparTarget) + suffix;
                                 }
                                 else
                                 {
-                                    tagValue.Value = prefix + value.Replace(decimalSeparInTagged, decimalSeparValueMETHOD) + suffix;
+                                    tagValue.Value = prefix + value.Replace(decimalSeparInTagged, decimalSeparTarget) + suffix;
                                 }
                                 if (isPrimaryKey == "True")
                                 {
-                                    elemento.TagValuesKey.Add(tagNameValueMETHOD);
+                                    elemento.TagValuesKey.Add(tagNameTarget);
                                     // Any compare setting other than "LIKE" is normalised to "=".
                                     elemento.TagValuesKeyOperator.Add("LIKE".Equals(compareValue) ? "LIKE" : "=");
                                 }
@@ -160,15 +160,15 @@ namespace SyncAWS.Core
                                 DateTime dateTag = DateTime.ParseExact(value, dateFormatTagged, CultureInfo.InvariantCulture);
                                 if (saveInNotes == "True")
                                 {
-                                    tagValue.Notes = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;
+                                    tagValue.Notes = prefix + dateTag.ToString(dateFormatTarget) + suffix;
                                 }
                                 else
                                 {
-                                    tagValue.Value = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;
+                                    tagValue.Value = prefix + dateTag.ToString(dateFormatTarget) + suffix;
                                 }
                                 if (isPrimaryKey == "True")
                                 {
-                                    elemento.TagValuesKey.Add(tagNameValueMETHOD);
+                                    elemento.TagValuesKey.Add(tagNameTarget);
                                     elemento.TagValuesKeyOperator.Add("LIKE".Equals(compareValue) ? "LIKE" : "=");
                                 }
                             }
@@ -190,15 +190,15 @@ namespace SyncAWS.Core
                                         : dateFormatTagged == "" ? DateTime.Parse(value) : DateTime.ParseExact(value, dateFormatTagged, CultureInfo.InvariantCulture);
                                     if (saveInNotes == "True")
                                     {
-                                        tagValue.Notes = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;
+                                        tagValue.Notes = prefix + dateTag.ToString(dateFormatTarget) + suffix;
                                     }
                                     else
                                     {
-                                        tagValue.Value = prefix + dateTag.ToString(dateFormatValueMETHOD) + suffix;
+                                        tagValue.Value = prefix + dateTag.ToString(dateFormatTarget) + suffix;
                                     }
                                     if (isPrimaryKey == "True")
                                     {
-                                        elemento.TagValuesKey.Add(tagNameValueMETHOD);
+                                        elemento.TagValuesKey.Add(tagNameTarget);
                                         elemento.TagValuesKeyOperator.Add("LIKE".Equals(compareValue) ? "LIKE" : "=");
                                     }
                                 }
@@ -221,11 +221,11 @@ namespace SyncAWS.Core
                             }
                             if (isPrimaryKey == "True")
                             {
-                                elemento.TagValuesKey.Add(tagNameValueMETHOD);
+                                elemento.TagValuesKey.Add(tagNameTarget);
                                 elemento.TagValuesKeyOperator.Add("LIKE".Equals(compareValue) ? "LIKE" : "=");
                             }
                         }
-                        tagValue.Tag = tagNameValueMETHOD;
+                        tagValue.Tag = tagNameTarget;
                         tagValues.Add(tagValue);
                         // The same list is reassigned on every pass, so the element ends up with
                         // the tags collected so far even if a later connection throws.
@@ -240,7 +240,7 @@ namespace SyncAWS.Core
                             // what keeps levels unique across attributes and tags.
                             tempUrl.Add(defHierarchyValue, value);
                         }
-                        cm.logger.Log("DEBUG", "CreateTags: The AWS Athena Column " + attributeNameConfig + " and tagvalue: " + tagNameValueMETHOD + " has been created successfully", 0);
+                        cm.logger.Log("DEBUG", "CreateTags: The AWS Athena Column " + attributeNameConfig + " and tagvalue: " + tagNameTarget + " has been created successfully", 0);
                     }
                 }
             }

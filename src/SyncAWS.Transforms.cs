@@ -26,30 +26,30 @@ namespace SyncAWS.Core
         {
             try
             {                
-                var transformeTagList = new List<TagValue>();
-                foreach (var _tags in tagsList)
+                var transformedTagList = new List<TagValue>();
+                foreach (var tag in tagsList)
                 {
-                    var tagvalue = new TagValue();
-                    var tagValue = _tags["Tag"].ToString();
-                    var valueValue = _tags["Value"].ToString();
+                    var tagValue = new TagValue();
+                    var tagName = tag["Tag"].ToString();
+                    var value = tag["Value"].ToString();
                     // For the marker tag, the configured Value names the real tag and the value
                     // becomes the local time now, e.g. {"Tag":"Sync timestamp
                     // tag","Value":"LastSync"} becomes {"Tag":"LastSync","Value":<now>}.
-                    if (tagValue == "Sync timestamp tag")
+                    if (tagName == "Sync timestamp tag")
                     {
-                        tagvalue.Tag = valueValue;
-                        tagvalue.Value = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
+                        tagValue.Tag = value;
+                        tagValue.Value = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
                     }
                     else
                     {
-                        tagvalue.Tag = tagValue;
-                        tagvalue.Value = valueValue;
+                        tagValue.Tag = tagName;
+                        tagValue.Value = value;
                     }                    
-                    transformeTagList.Add(tagvalue);
+                    transformedTagList.Add(tagValue);
                 }
                 // Round-trips through a JSON string so callers get a JArray shaped by TagValue's
                 // serialization.
-                return JArray.Parse(JsonConvert.SerializeObject(transformeTagList));
+                return JArray.Parse(JsonConvert.SerializeObject(transformedTagList));
             }
             catch (Exception e)
             {
@@ -78,10 +78,10 @@ namespace SyncAWS.Core
                 {                    
                     // The value under the key must be a string holding a JSON array, e.g. "[1,2]";
                     // a missing key or non-array text throws and makes the whole result null.
-                    var Id = JArray.Parse((string)awsJsonataTransformRelations[i][keyNameAsJsonString]);
+                    var relationships = JArray.Parse((string)awsJsonataTransformRelations[i][keyNameAsJsonString]);
                     // Overwrites any existing relationships member on each element in place, so
                     // the caller's object is changed too.
-                    awsJsonataTransformRelations[i].relationships = Id;
+                    awsJsonataTransformRelations[i].relationships = relationships;
                 }
 
                 string finalRelations = JsonConvert.SerializeObject(awsJsonataTransformRelations);                

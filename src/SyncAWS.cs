@@ -153,8 +153,8 @@ namespace SyncAWS.Core
                     }
                     else if (json.Contains("\"MessageType\":2"))
                     {
-                        var modelStatus = JsonConvert.DeserializeObject<SyncParameters>(json);
-                        lp.LogPullerModuleMain(modelStatus);
+                        var modelSyncParam = JsonConvert.DeserializeObject<SyncParameters>(json);
+                        lp.LogPullerModuleMain(modelSyncParam);
                     }
                 }
                 catch (JsonSerializationException ex)
@@ -184,10 +184,10 @@ namespace SyncAWS.Core
             }
             else
             {
-                var count = DateTime.Now.Subtract(cm.ATHENA_CLIENTS_TIME_START).TotalHours;
+                var hoursSinceStart = DateTime.Now.Subtract(cm.ATHENA_CLIENTS_TIME_START).TotalHours;
                 // TotalHours is fractional, so clients are rebuilt once at least 60 minutes have
                 // passed, e.g. 59 minutes gives 0.98 and no refresh.
-                if (count >= 1)
+                if (hoursSinceStart >= 1)
                 {
                     UpdateSession = true;
                 }
