@@ -74,7 +74,6 @@ namespace SyncAWS.Core
             this.logger.Log("INFO", "ConfigManager initialized successfully", 0);
         }
 
-        // ---------------------------------  (   1 )    BEGIN  ----------------------------------------
         private void OpenFile(string file)
         {
             try
@@ -277,7 +276,6 @@ namespace SyncAWS.Core
 
             return value;
         }
-        // ---------------------------------  (   1 )    END  ----------------------------------------
 
         private void DefaultLog(string textToLog)
         {
@@ -357,7 +355,7 @@ namespace SyncAWS.Core
         {
             string readText = System.IO.File.ReadAllText(pathtext);
             dynamic input = Newtonsoft.Json.JsonConvert.DeserializeObject(readText);
-            Dictionary<string, Dictionary<string, string>> newOne = new Dictionary<string, Dictionary<string, string>>();
+            Dictionary<string, Dictionary<string, string>> connections = new Dictionary<string, Dictionary<string, string>>();
 
             foreach (var data in input.Connections)
             {
@@ -372,11 +370,11 @@ namespace SyncAWS.Core
                 connectionProperties.Add("roleArn", (string)data.ROLE_ARN);
                 connectionProperties.Add("externalId", (string)data.EXTERNAL_ID);
                 // Two connections with the same NAME make Add throw, which aborts the whole load.
-                newOne.Add((string)data.NAME, connectionProperties);
+                connections.Add((string)data.NAME, connectionProperties);
             }
             // The field is assigned only after every entry parsed, so CONNECTIONS is never left
             // partly filled.
-            this.CONNECTIONS = newOne;
+            this.CONNECTIONS = connections;
         }
     }
 
