@@ -66,7 +66,7 @@ namespace SyncAWS.Core
                     }
                 }
             }
-            catch (IOException io)
+            catch (IOException)
             {
                 // An IOException, such as the file being held by another writer, retries up to 10
                 // more times with no delay; after that the line is lost. Other exceptions

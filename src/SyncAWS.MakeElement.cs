@@ -112,7 +112,7 @@ namespace SyncAWS.Core
         {
             cm.logger.Log(EventType.DEBUG, "Start ValueOfJSONString ");
             string valueReturn = null;
-            if (path != (null as string))
+            if (path != null)
             {
                 try
                 {
@@ -147,7 +147,7 @@ namespace SyncAWS.Core
             {
                 cm.logger.Log(EventType.ERROR, "ValueOfJSONString: The JSON Path attribute: \"" + JsonValueName + "\" is empty for AWS element with stereotype: " + stereotype + ", please check and fill the JSON Path attribute to sync the attribute");
             }
-            return valueReturn as string;
+            return valueReturn;
         }
     }
 }
